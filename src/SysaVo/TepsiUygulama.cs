@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
+using P11 = Quadanor.P11;
 
 namespace SysaVo
 {

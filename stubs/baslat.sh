@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Starts the assistant the way a user does, with the stand-ins in stubs/ (see README.md).
+set -e
+kok=$(cd "$(dirname "$0")/.." && pwd)
+dotnet build "$kok/src/SysaVo/SysaVo.csproj" -nologo -v q
+# No display: a virtual one, with a system tray at its top right for the tray icon.
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:99
+  Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &
+  sleep 1
+  trayer --edge top --align right --widthtype request --height 24 >/dev/null 2>&1 &
+fi
+# Windows always has the Run key that "Windows açılınca başlat" writes; Mono needs its folder.
+mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
+export PATH="$kok/stubs/bin:$PATH"
+exec mono "$kok/src/SysaVo/bin/Debug/net48/SysaVo.exe"
