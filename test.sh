@@ -3,11 +3,17 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build tests/SysaVo.Tests/SysaVo.Tests.csproj -nologo -v q
+# The card: the akisp11 stand-in and a card folder of its own for this run.
+[ stubs/akisp11/libakisp11.so -nt stubs/akisp11/akisp11.c ] || gcc -shared -fPIC -fvisibility=hidden -O2 -o stubs/akisp11/libakisp11.so stubs/akisp11/akisp11.c -lcrypto
+gecici=$(mktemp -d)
+stubs/akisp11/kart-yap.sh "$gecici/kart" 123456
+export AKISP11_KART="$gecici/kart" LD_LIBRARY_PATH="$PWD/stubs/akisp11${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:98
   Xvfb :98 -screen 0 1280x800x24 >/dev/null 2>&1 &
-  trap "kill $!" EXIT
+  xvfb=$!
   sleep 1
 fi
+trap 'rm -rf "$gecici"; [ -z "${xvfb:-}" ] || kill $xvfb' EXIT
 paketler=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 mono "$paketler/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/SysaVo.Tests/bin/Debug/net48/SysaVo.Tests.dll -appdomains denied

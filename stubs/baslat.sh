@@ -13,4 +13,9 @@ fi
 # Windows always has the Run key that "Windows açılınca başlat" writes; Mono needs its folder.
 mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
 export PATH="$kok/stubs/bin:$PATH"
+# The card: the akisp11 stand-in (built where missing) and its card folder (made where missing).
+a="$kok/stubs/akisp11"
+[ "$a/libakisp11.so" -nt "$a/akisp11.c" ] || gcc -shared -fPIC -fvisibility=hidden -O2 -o "$a/libakisp11.so" "$a/akisp11.c" -lcrypto
+export AKISP11_KART="${AKISP11_KART:-$a/kart}" LD_LIBRARY_PATH="$a${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+[ -d "$AKISP11_KART" ] || "$a/kart-yap.sh" "$AKISP11_KART"
 exec mono "$kok/src/SysaVo/bin/Debug/net48/SysaVo.exe"

@@ -17,6 +17,10 @@ namespace SysaVo.Tests
     {
         public readonly string Klasor = Path.Combine(Path.GetTempPath(), "sysavo-test-" + Guid.NewGuid().ToString("N"));
         public readonly int Port = BosPort();
+        // test.sh'in kart-yap.sh ile yaptığı kart klasörü (akisp11 yerine geçen kütüphane bunu okur).
+        public static readonly string Kart = Environment.GetEnvironmentVariable("AKISP11_KART");
+        public static readonly string Pin = File.ReadAllText(Path.Combine(Kart, "pin"));
+        public static readonly string SeriNo = new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(Kart, "sertifika.der")).SerialNumber;
         internal TepsiUygulama App;
         private SynchronizationContext _baglam;
         private readonly Thread _is;
@@ -27,6 +31,7 @@ namespace SysaVo.Tests
             Environment.SetEnvironmentVariable("QUADANOR_KLASOR", Klasor);
             // İmza istekleri onay penceresi açmadan imzalanır; pencere elle sınanır.
             Environment.SetEnvironmentVariable("QUADANOR_OTOMATIK", "1");
+            Environment.SetEnvironmentVariable("QUADANOR_PIN", Pin);
             new Ayarlar { port = Port, belirtec = Ayarlar.UretBelirtec(), panelAc = false, windowsIleBasla = false }.Kaydet();
             var hazir = new ManualResetEventSlim();
             _is = new Thread(() =>
@@ -60,6 +65,31 @@ namespace SysaVo.Tests
 
         public static Dictionary<string, object> Json(HttpResponseMessage y) =>
             new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(y.Content.ReadAsStringAsync().Result);
+
+        // İstek onay ya da imza aşamasından çıkana dek /imza/{id} sorulur.
+        public Dictionary<string, object> Bekle(string id)
+        {
+            for (int i = 0; ; i++)
+            {
+                var j = Json(Iste("GET", "/imza/" + id));
+                string durum = (string)j["durum"];
+                if ((durum != "onay-bekliyor" && durum != "imzalaniyor") || i == 300) return j;
+                Thread.Sleep(100);
+            }
+        }
+
+        // openssl cms -verify: imza belgeye ve içindeki sertifikaya uyuyorsa true.
+        public static bool ImzaDogru(byte[] imza, byte[] belge)
+        {
+            string p7s = Path.GetTempFileName(), icerik = Path.GetTempFileName();
+            File.WriteAllBytes(p7s, imza);
+            File.WriteAllBytes(icerik, belge);
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl",
+                "cms -verify -binary -inform DER -noverify -out /dev/null -in " + p7s + " -content " + icerik) { UseShellExecute = false, RedirectStandardError = true });
+            p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            return p.ExitCode == 0;
+        }
 
         private static int BosPort()
         {

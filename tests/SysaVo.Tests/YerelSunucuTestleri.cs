@@ -43,7 +43,7 @@ namespace SysaVo.Tests
         }
 
         [Fact]
-        public void Istek_gecmise_ve_onay_sayfasina_duser()
+        public void Istek_gecmise_onay_sayfasina_ve_karara_duser()
         {
             var y = _u.Iste("POST", "/imzala", "{\"ad\":\"sozlesme.pdf\",\"veri\":\"" + Convert.ToBase64String(new byte[] { 1, 2, 3 }) + "\"}", "X-Quadanor-Ajan", Belirtec);
             Assert.Equal(202, (int)y.StatusCode);
@@ -55,6 +55,10 @@ namespace SysaVo.Tests
             string sayfa = Uygulama.Metin(_u.Iste("GET", "/onay/" + id));
             Assert.Contains("sozlesme.pdf", sayfa);
             Assert.Contains("İstek bulunamadı", Uygulama.Metin(_u.Iste("GET", "/onay/" + Guid.NewGuid())));
+
+            Assert.Equal(404, (int)_u.Iste("POST", "/imza/" + Guid.NewGuid() + "/karar", "{\"karar\":\"onay\",\"gizli\":\"x\"}").StatusCode);
+            Assert.Equal(403, (int)_u.Iste("POST", "/imza/" + id + "/karar", "{\"karar\":\"onay\",\"gizli\":\"yanlis\"}").StatusCode);
+            _u.Bekle(id);
         }
 
         [Fact]

@@ -39,7 +39,8 @@ namespace SysaVo.Tests
             string durum = Uygulama.Metin(_u.Iste("GET", "/admin", null, "Cookie", cerez));
             Assert.Contains("Port", durum);
             Assert.Contains(_u.Port.ToString(), durum);
-            Assert.Matches("<th[^>]*>Konu|okunamadı", Uygulama.Metin(_u.Iste("GET", "/admin?b=sertifikalar", null, "Cookie", cerez)));
+            Assert.Contains(Uygulama.SeriNo, durum);
+            Assert.Contains(Uygulama.SeriNo, Uygulama.Metin(_u.Iste("GET", "/admin?b=sertifikalar", null, "Cookie", cerez)));
             Assert.Contains("name='seriNo'", Uygulama.Metin(_u.Iste("GET", "/admin?b=ayarlar", null, "Cookie", cerez)));
 
             Assert.DoesNotContain("\"otomatikOnay\":true", Ayarlar);
