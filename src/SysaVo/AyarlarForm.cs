@@ -29,9 +29,9 @@ internal sealed class AyarlarForm : Form
         Controls.Add(otomatik); Controls.Add(basla);
         Button kaydet = new Button { Text="Kaydet", Location=new Point(300,270), Size=new Size(100,36), BackColor=Color.FromArgb(31,99,236), ForeColor=Color.White, FlatStyle=FlatStyle.Flat };
         kaydet.FlatAppearance.BorderSize=0;
-        // Builds a new object. Only the fields listed here are carried over, and every other field
-        // takes its class default.
-        kaydet.Click += (s,e) => { Sonuc = new Ayarlar { port=(int)port.Value, belirtec=mevcut.belirtec, seriNo=seri.Text.Trim(), otomatikOnay=otomatik.Checked, windowsIleBasla=basla.Checked, izinliKaynaklar=mevcut.izinliKaynaklar}; DialogResult=DialogResult.OK; Close(); };
+        // Builds a new object from the dialog's fields. Every setting the dialog does not show is
+        // carried over from the current one, so the pairing and the panel password survive a save.
+        kaydet.Click += (s,e) => { Sonuc = new Ayarlar { port=(int)port.Value, belirtec=mevcut.belirtec, seriNo=seri.Text.Trim(), otomatikOnay=otomatik.Checked, windowsIleBasla=basla.Checked, izinliKaynaklar=mevcut.izinliKaynaklar, sunucu=mevcut.sunucu, cihazId=mevcut.cihazId, cihazAnahtar=mevcut.cihazAnahtar, panelSifreHash=mevcut.panelSifreHash, panelAc=mevcut.panelAc}; DialogResult=DialogResult.OK; Close(); };
         Controls.Add(kaydet);
         Button vazgec = new Button { Text="İptal", Location=new Point(410,270), Size=new Size(84,36), BackColor=Color.FromArgb(238,242,250), FlatStyle=FlatStyle.Flat};
         vazgec.FlatAppearance.BorderSize=0;

@@ -91,7 +91,7 @@ namespace SysaVo.Tests
             return p.ExitCode == 0;
         }
 
-        private static int BosPort()
+        public static int BosPort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
