@@ -8,12 +8,8 @@ dotnet build tests/SysaVo.Tests/SysaVo.Tests.csproj -nologo -v q
 gecici=$(mktemp -d)
 stubs/akisp11/kart-yap.sh "$gecici/kart" 123456
 export AKISP11_KART="$gecici/kart" LD_LIBRARY_PATH="$PWD/stubs/akisp11${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-if [ -z "${DISPLAY:-}" ]; then
-  export DISPLAY=:98
-  Xvfb :98 -screen 0 1280x800x24 >/dev/null 2>&1 &
-  xvfb=$!
-  sleep 1
-fi
-trap 'rm -rf "$gecici"; [ -z "${xvfb:-}" ] || kill $xvfb' EXIT
+trap 'rm -rf "$gecici"' EXIT
 paketler=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-mono "$paketler/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/SysaVo.Tests/bin/Debug/net48/SysaVo.Tests.dll -appdomains denied
+testler=(mono "$paketler/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/SysaVo.Tests/bin/Debug/net48/SysaVo.Tests.dll -appdomains denied)
+# No display: the tests get a virtual one on a free display number.
+if [ -z "${DISPLAY:-}" ]; then xvfb-run -a -s "-screen 0 1280x800x24" "${testler[@]}"; else "${testler[@]}"; fi
