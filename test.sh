@@ -4,7 +4,7 @@ set -e
 cd "$(dirname "$0")"
 dotnet build tests/SysaVo.Tests/SysaVo.Tests.csproj -nologo -v q
 # The card: the akisp11 stand-in and a card folder of its own for this run.
-[ stubs/akisp11/libakisp11.so -nt stubs/akisp11/akisp11.c ] || gcc -shared -fPIC -fvisibility=hidden -O2 -o stubs/akisp11/libakisp11.so stubs/akisp11/akisp11.c -lcrypto
+make -s -C stubs/akisp11
 gecici=$(mktemp -d)
 stubs/akisp11/kart-yap.sh "$gecici/kart" 123456
 export AKISP11_KART="$gecici/kart" LD_LIBRARY_PATH="$PWD/stubs/akisp11${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"

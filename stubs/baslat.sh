@@ -15,7 +15,7 @@ mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/
 export PATH="$kok/stubs/bin:$PATH"
 # The card: the akisp11 stand-in (built where missing) and its card folder (made where missing).
 a="$kok/stubs/akisp11"
-[ "$a/libakisp11.so" -nt "$a/akisp11.c" ] || gcc -shared -fPIC -fvisibility=hidden -O2 -o "$a/libakisp11.so" "$a/akisp11.c" -lcrypto
+make -s -C "$a"
 export AKISP11_KART="${AKISP11_KART:-$a/kart}" LD_LIBRARY_PATH="$a${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 [ -d "$AKISP11_KART" ] || "$a/kart-yap.sh" "$AKISP11_KART"
 # The cloud: the panel server's stand-in on 127.0.0.1:8099 (kept running if it already is), and
