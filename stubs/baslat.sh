@@ -19,13 +19,14 @@ make -s -C "$a"
 export AKISP11_KART="${AKISP11_KART:-$a/kart}" LD_LIBRARY_PATH="$a${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 [ -d "$AKISP11_KART" ] || "$a/kart-yap.sh" "$AKISP11_KART"
 # The cloud: the panel server's stand-in on 127.0.0.1:8099 (kept running if it already is), and
-# settings that point at it where the data folder has none yet.
+# settings that point at it where the data folder has none yet, with a token of the form that
+# Ayarlar.UretBelirtec makes (24 random bytes, URL-safe base64), so it stays the same across starts.
 if ! (exec 3<>/dev/tcp/127.0.0.1/8099) 2>/dev/null; then
   python3 "$kok/stubs/bulut/bulut.py" 8099 "$kok/stubs/bulut/durum.json" 2>"$kok/stubs/bulut/bulut.log" &
 fi
 klasor="${QUADANOR_KLASOR:-${XDG_CONFIG_HOME:-$HOME/.config}/SysaVo}"
 if [ ! -f "$klasor/ayarlar.json" ]; then
   mkdir -p "$klasor"
-  echo '{"sunucu":"http://127.0.0.1:8099"}' > "$klasor/ayarlar.json"
+  echo '{"sunucu":"http://127.0.0.1:8099","belirtec":"'"$(openssl rand -base64 24 | tr '+/' '-_')"'"}' > "$klasor/ayarlar.json"
 fi
 exec mono "$kok/src/SysaVo/bin/Debug/net48/SysaVo.exe"
