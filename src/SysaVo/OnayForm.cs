@@ -39,9 +39,10 @@ internal sealed class OnayForm : Form
             // Pre-filled with the PIN passed in, so a remembered PIN needs no retyping.
             _pin = new TextBox { Location = new Point(150,y), Width = 220, UseSystemPasswordChar = true, Text = mevcutPin ?? "" };
             Controls.Add(_pin);
-            // The box starts checked when a PIN was passed in. PinHatirla only changes in
-            // CheckedChanged, so it reflects a toggle and not the initial state.
+            // The box starts checked when a PIN was passed in. PinHatirla starts from that state
+            // and follows each toggle in CheckedChanged.
             CheckBox hatirla = new CheckBox { Text = "Bu oturumda hatırla", Location = new Point(150, y+28), AutoSize = true, Checked = !string.IsNullOrEmpty(mevcutPin) };
+            PinHatirla = hatirla.Checked;
             hatirla.CheckedChanged += (s,e) => PinHatirla = hatirla.Checked;
             Controls.Add(hatirla);
             // Pushes the buttons and the note down by 56 px to make room for the PIN row.

@@ -309,7 +309,7 @@ namespace SysaVo
                  + "<div style='background:#fff;border:1px solid #dde5f5;border-radius:14px;padding:28px;max-width:520px'>"
                  + "<p style='font:600 11px monospace;letter-spacing:.16em;color:#1f63ec;margin:0'>QUADANOR · E-İMZA</p>"
                  + "<h1 style='font-size:22px;margin:8px 0 16px'>Onay bu bilgisayardaki pencereden verilir</h1>"
-                 + "<p style='color:#5b6884'>Belge: <b>" + Kacis(istek.ad) + "</b><br>Durum: <b>" + istek.durum + "</b></p>"
+                 + "<p style='color:#5b6884'>Belge: <b>" + WebUtility.HtmlEncode(istek.ad) + "</b><br>Durum: <b>" + istek.durum + "</b></p>"
                  + "<p style='color:#5b6884;font-size:14px'>Güvenlik için onay yalnız uygulamanın kendi penceresinde alınır.</p></div></body></html>";
         }
 

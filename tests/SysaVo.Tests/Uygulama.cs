@@ -61,7 +61,9 @@ namespace SysaVo.Tests
             return Istemci.SendAsync(m).Result;
         }
 
-        public static string Metin(HttpResponseMessage y) => WebUtility.HtmlDecode(y.Content.ReadAsStringAsync().Result);
+        public static string Ham(HttpResponseMessage y) => y.Content.ReadAsStringAsync().Result;
+
+        public static string Metin(HttpResponseMessage y) => WebUtility.HtmlDecode(Ham(y));
 
         public static Dictionary<string, object> Json(HttpResponseMessage y) =>
             new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(y.Content.ReadAsStringAsync().Result);

@@ -45,20 +45,38 @@ namespace SysaVo.Tests
         [Fact]
         public void Istek_gecmise_onay_sayfasina_ve_karara_duser()
         {
-            var y = _u.Iste("POST", "/imzala", "{\"ad\":\"sozlesme.pdf\",\"veri\":\"" + Convert.ToBase64String(new byte[] { 1, 2, 3 }) + "\"}", "X-Quadanor-Ajan", Belirtec);
+            var y = _u.Iste("POST", "/imzala", "{\"ad\":\"sozlesme <taslak>.pdf\",\"veri\":\"" + Convert.ToBase64String(new byte[] { 1, 2, 3 }) + "\"}", "X-Quadanor-Ajan", Belirtec);
             Assert.Equal(202, (int)y.StatusCode);
             string id = (string)Uygulama.Json(y)["id"];
 
             var kayitlar = ((IEnumerable)Uygulama.Json(_u.Iste("GET", "/gecmis?adet=50"))["kayitlar"]).Cast<Dictionary<string, object>>();
-            Assert.Contains(kayitlar, k => (string)k["olay"] == "istek" && (string)k["id"] == id && (string)k["ad"] == "sozlesme.pdf");
+            Assert.Contains(kayitlar, k => (string)k["olay"] == "istek" && (string)k["id"] == id && (string)k["ad"] == "sozlesme <taslak>.pdf");
 
-            string sayfa = Uygulama.Metin(_u.Iste("GET", "/onay/" + id));
-            Assert.Contains("sozlesme.pdf", sayfa);
+            var sayfa = _u.Iste("GET", "/onay/" + id);
+            Assert.Contains("sozlesme <taslak>.pdf", Uygulama.Metin(sayfa));
+            // Belge adı sayfaya işaretleme olarak değil, metin olarak girer.
+            Assert.DoesNotContain("<taslak>", Uygulama.Ham(sayfa));
             Assert.Contains("İstek bulunamadı", Uygulama.Metin(_u.Iste("GET", "/onay/" + Guid.NewGuid())));
 
             Assert.Equal(404, (int)_u.Iste("POST", "/imza/" + Guid.NewGuid() + "/karar", "{\"karar\":\"onay\",\"gizli\":\"x\"}").StatusCode);
             Assert.Equal(403, (int)_u.Iste("POST", "/imza/" + id + "/karar", "{\"karar\":\"onay\",\"gizli\":\"yanlis\"}").StatusCode);
             _u.Bekle(id);
+        }
+
+        [Fact]
+        public void Onay_penceresi_hatirlanan_pini_isaretli_kutuyla_birakir()
+        {
+            var istek = new Istek { id = "1", ad = "a.pdf", veri = new byte[] { 1 } };
+            OnayForm onay = _u.UIde(() =>
+            {
+                var f = new OnayForm(istek, true, "123456");
+                f.Show();
+                f.Controls.OfType<System.Windows.Forms.Button>().Single(d => d.Text == "Onayla ve imzala").PerformClick();
+                return f;
+            });
+            Assert.True(onay.Onaylandi);
+            Assert.Equal("123456", onay.Pin);
+            Assert.True(onay.PinHatirla);
         }
 
         [Fact]
