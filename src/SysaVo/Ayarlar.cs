@@ -23,7 +23,8 @@ internal sealed class Ayarlar
 
     /// <summary>
     /// This never throws. A missing, unreadable or unparsable file yields fresh defaults with a new
-    /// token, which are written straight back to disk.
+    /// token. Only when no file exists are they written to disk, so a file that cannot be read
+    /// now keeps its contents.
     /// </summary>
     public static Ayarlar Yukle()
     {
@@ -39,7 +40,7 @@ internal sealed class Ayarlar
         }
         catch { }
         Ayarlar y = new Ayarlar { belirtec = UretBelirtec() };
-        y.Kaydet();
+        if (!File.Exists(Sabit.AyarlarYol)) y.Kaydet();
         return y;
     }
     public void Kaydet()

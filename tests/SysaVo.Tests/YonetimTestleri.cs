@@ -50,5 +50,18 @@ namespace SysaVo.Tests
             Assert.Contains("Max-Age=0", _u.Iste("POST", "/admin/cikis", null, "Cookie", cerez).Headers.GetValues("Set-Cookie").Single());
             Assert.Contains("/admin/giris", Uygulama.Metin(_u.Iste("GET", "/admin", null, "Cookie", cerez)));
         }
+
+        [Fact]
+        public void Okunamayan_ayar_dosyasi_varsayilanlarla_ezilmez()
+        {
+            string yol = Path.Combine(_u.Klasor, "ayarlar.json"), eski = Ayarlar, bozuk = eski.Replace("\"seriNo\":", "\"seriNo\"");
+            File.WriteAllText(yol, bozuk);
+            try
+            {
+                SysaVo.Ayarlar.Yukle();
+                Assert.Equal(bozuk, Ayarlar);
+            }
+            finally { File.WriteAllText(yol, eski); }
+        }
     }
 }
