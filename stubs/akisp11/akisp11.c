@@ -2,6 +2,8 @@
  * Stand-in for the card maker's PKCS#11 library (akisp11.dll), built as libakisp11.so for Mono.
  * A software card: the folder named by AKISP11_KART holds the card's certificate (sertifika.der),
  * its RSA private key (anahtar.pem) and its PIN (pin). No such folder: no card in the reader.
+ * More pairs may follow as sertifika2.der and anahtar2.pem, and so on up to CIFT_SAYISI. A pair's
+ * CKA_ID is the SHA-1 of its public key, or the hex bytes in its file id (id2, ...) where there is one.
  * Only the 13 functions that src/Quadanor/P11/p11.cs imports, with the layout it declares:
  * every CK_ULONG is 32-bit and CK_ATTRIBUTE / CK_MECHANISM are packed to 1 byte.
  */
@@ -37,20 +39,26 @@ enum {
 };
 enum { CKF_SERIAL_SESSION = 0x4, CKU_USER = 1, CKO_CERTIFICATE = 1, CKO_PRIVATE_KEY = 3 };
 enum { CKA_CLASS = 0, CKA_LABEL = 3, CKA_VALUE = 0x11, CKA_ID = 0x102, CKM_RSA_PKCS = 1 };
-enum { SERTIFIKA = 1, ANAHTAR = 2, OTURUM_SAYISI = 16 };
+enum { CIFT_SAYISI = 4, OTURUM_SAYISI = 16 };
 
-/* The card as read at C_OpenSession. */
-static struct {
+/* One certificate and its key. Pair i has the object handles 2i+1 (certificate) and 2i+2 (key). */
+typedef struct {
     unsigned char *sertifika; int sertifika_boy;
     unsigned char id[EVP_MAX_MD_SIZE]; unsigned int id_boy;
     char etiket[256];
     EVP_PKEY *anahtar;
+} CIFT;
+
+/* The card as read at C_OpenSession. */
+static struct {
+    CIFT cift[CIFT_SAYISI]; int cift_sayi;
     char pin[256];
 } kart;
 
+/* imza: the key handle of the signing operation in progress, 0 for none. */
 static struct {
-    int acik, girisli, imza;
-    CK_ULONG bulunan[2], bulunan_sayi, sira;
+    int acik, girisli;
+    CK_ULONG imza, bulunan[2 * CIFT_SAYISI], bulunan_sayi, sira;
 } oturumlar[OTURUM_SAYISI + 1];
 
 static int basladi;
@@ -71,31 +79,50 @@ static FILE *ac(const char *ad)
     return fopen(yol, "rb");
 }
 
+/* The file of pair i: sertifika.der for the first pair, sertifika2.der for the second, ... */
+static FILE *cift_ac(const char *ad, const char *uzanti, int i)
+{
+    char dosya[64];
+    if (i) snprintf(dosya, sizeof dosya, "%s%d%s", ad, i + 1, uzanti);
+    else snprintf(dosya, sizeof dosya, "%s%s", ad, uzanti);
+    return ac(dosya);
+}
+
 static void kart_bosalt(void)
 {
-    free(kart.sertifika);
-    EVP_PKEY_free(kart.anahtar);
+    for (int i = 0; i < CIFT_SAYISI; i++) { free(kart.cift[i].sertifika); EVP_PKEY_free(kart.cift[i].anahtar); }
     memset(&kart, 0, sizeof kart);
 }
 
 static int kart_oku(void)
 {
     kart_bosalt();
-    FILE *f = ac("sertifika.der");
-    X509 *x = f ? d2i_X509_fp(f, NULL) : NULL;
-    if (f) fclose(f);
-    if (!x) return 0;
-    kart.sertifika_boy = i2d_X509(x, &kart.sertifika);
-    X509_pubkey_digest(x, EVP_sha1(), kart.id, &kart.id_boy);
-    X509_NAME_get_text_by_NID(X509_get_subject_name(x), NID_commonName, kart.etiket, sizeof kart.etiket);
-    X509_free(x);
-    if ((f = ac("anahtar.pem"))) { kart.anahtar = PEM_read_PrivateKey(f, NULL, NULL, NULL); fclose(f); }
+    FILE *f;
+    for (int i = 0; i < CIFT_SAYISI; i++) {
+        CIFT *c = &kart.cift[i];
+        f = cift_ac("sertifika", ".der", i);
+        X509 *x = f ? d2i_X509_fp(f, NULL) : NULL;
+        if (f) fclose(f);
+        if (!x) break;
+        c->sertifika_boy = i2d_X509(x, &c->sertifika);
+        X509_pubkey_digest(x, EVP_sha1(), c->id, &c->id_boy);
+        X509_NAME_get_text_by_NID(X509_get_subject_name(x), NID_commonName, c->etiket, sizeof c->etiket);
+        X509_free(x);
+        if ((f = cift_ac("anahtar", ".pem", i))) { c->anahtar = PEM_read_PrivateKey(f, NULL, NULL, NULL); fclose(f); }
+        if ((f = cift_ac("id", "", i))) {
+            unsigned int b;
+            for (c->id_boy = 0; c->id_boy < sizeof c->id && fscanf(f, "%2x", &b) == 1; c->id_boy++) c->id[c->id_boy] = b;
+            fclose(f);
+        }
+        if (c->sertifika_boy <= 0 || !c->anahtar) return 0;
+        kart.cift_sayi = i + 1;
+    }
     if ((f = ac("pin"))) {
         if (!fgets(kart.pin, sizeof kart.pin, f)) kart.pin[0] = 0;
         kart.pin[strcspn(kart.pin, "\r\n")] = 0;
         fclose(f);
     }
-    return kart.sertifika_boy > 0 && kart.anahtar != NULL;
+    return kart.cift_sayi > 0;
 }
 
 #define OTURUM(h) \
@@ -106,19 +133,22 @@ static int kart_oku(void)
 /* The object's value for one attribute; 0 when the object has no such attribute. */
 static int deger(CK_ULONG nesne, CK_ULONG tur, const void **v, CK_ULONG *boy)
 {
-    static CK_ULONG sinif[3] = { 0, CKO_CERTIFICATE, CKO_PRIVATE_KEY };
+    static CK_ULONG sinif[2] = { CKO_PRIVATE_KEY, CKO_CERTIFICATE };
+    int sertifika = nesne % 2;
+    CIFT *c = &kart.cift[(nesne - 1) / 2];
     switch (tur) {
-    case CKA_CLASS: *v = &sinif[nesne]; *boy = 4; return 1;
-    case CKA_ID: *v = kart.id; *boy = kart.id_boy; return 1;
-    case CKA_VALUE: if (nesne != SERTIFIKA) return 0; *v = kart.sertifika; *boy = kart.sertifika_boy; return 1;
-    case CKA_LABEL: if (nesne != SERTIFIKA) return 0; *v = kart.etiket; *boy = strlen(kart.etiket); return 1;
+    case CKA_CLASS: *v = &sinif[sertifika]; *boy = 4; return 1;
+    case CKA_ID: *v = c->id; *boy = c->id_boy; return 1;
+    case CKA_VALUE: if (!sertifika) return 0; *v = c->sertifika; *boy = c->sertifika_boy; return 1;
+    case CKA_LABEL: if (!sertifika) return 0; *v = c->etiket; *boy = strlen(c->etiket); return 1;
     }
     return 0;
 }
 
+/* Certificates are public; keys are seen after C_Login. */
 static int gorunur(CK_ULONG h, CK_ULONG nesne)
 {
-    return nesne == SERTIFIKA || (nesne == ANAHTAR && oturumlar[h].girisli);
+    return nesne >= 1 && nesne <= 2 * (CK_ULONG)kart.cift_sayi && (nesne % 2 || oturumlar[h].girisli);
 }
 
 DISA CK_RV C_Initialize(void *args)
@@ -206,7 +236,7 @@ DISA CK_RV C_FindObjectsInit(CK_ULONG session, CK_ATTRIBUTE *sablon, CK_ULONG co
     OTURUM(session);
     if (count && !sablon) DON(CKR_ARGUMENTS_BAD);
     oturumlar[session].bulunan_sayi = oturumlar[session].sira = 0;
-    for (CK_ULONG nesne = SERTIFIKA; nesne <= ANAHTAR; nesne++) {
+    for (CK_ULONG nesne = 1; nesne <= 2 * (CK_ULONG)kart.cift_sayi; nesne++) {
         if (!gorunur(session, nesne)) continue;
         int uyar = 1;
         for (CK_ULONG i = 0; i < count && uyar; i++) {
@@ -241,7 +271,7 @@ DISA CK_RV C_GetAttributeValue(CK_ULONG session, CK_ULONG object, CK_ATTRIBUTE *
 {
     pthread_mutex_lock(&kilit);
     OTURUM(session);
-    if (object < SERTIFIKA || object > ANAHTAR || !gorunur(session, object)) DON(CKR_OBJECT_HANDLE_INVALID);
+    if (!gorunur(session, object)) DON(CKR_OBJECT_HANDLE_INVALID);
     CK_RV rv = CKR_OK;
     for (CK_ULONG i = 0; i < count; i++) {
         const void *v; CK_ULONG boy;
@@ -261,8 +291,8 @@ DISA CK_RV C_SignInit(CK_ULONG session, CK_MECHANISM *mech, CK_ULONG key)
     if (oturumlar[session].imza) DON(CKR_OPERATION_ACTIVE);
     if (mech->mechanism != CKM_RSA_PKCS) DON(CKR_MECHANISM_INVALID);
     if (!oturumlar[session].girisli) DON(CKR_USER_NOT_LOGGED_IN);
-    if (key != ANAHTAR) DON(CKR_KEY_HANDLE_INVALID);
-    oturumlar[session].imza = 1;
+    if (key % 2 || !gorunur(session, key)) DON(CKR_KEY_HANDLE_INVALID);
+    oturumlar[session].imza = key;
     DON(CKR_OK);
 }
 
@@ -274,11 +304,12 @@ DISA CK_RV C_Sign(CK_ULONG session, unsigned char *data, CK_ULONG dataLen, unsig
     OTURUM(session);
     if (!oturumlar[session].imza) DON(CKR_OPERATION_NOT_INITIALIZED);
     if (!sigLen || (!data && dataLen)) DON(CKR_ARGUMENTS_BAD);
-    CK_ULONG boy = (CK_ULONG)EVP_PKEY_get_size(kart.anahtar);
+    EVP_PKEY *anahtar = kart.cift[oturumlar[session].imza / 2 - 1].anahtar;
+    CK_ULONG boy = (CK_ULONG)EVP_PKEY_get_size(anahtar);
     if (!signature) { *sigLen = boy; DON(CKR_OK); }
     if (*sigLen < boy) { *sigLen = boy; DON(CKR_BUFFER_TOO_SMALL); }
     oturumlar[session].imza = 0;
-    EVP_PKEY_CTX *c = EVP_PKEY_CTX_new(kart.anahtar, NULL);
+    EVP_PKEY_CTX *c = EVP_PKEY_CTX_new(anahtar, NULL);
     size_t n = boy;
     int tamam = c && EVP_PKEY_sign_init(c) > 0 && EVP_PKEY_CTX_set_rsa_padding(c, RSA_PKCS1_PADDING) > 0
              && EVP_PKEY_sign(c, signature, &n, data, dataLen) > 0;

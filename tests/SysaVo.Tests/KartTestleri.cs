@@ -39,6 +39,36 @@ namespace SysaVo.Tests
         }
 
         [Fact]
+        public void Cok_anahtarli_kartta_secilen_sertifikanin_anahtariyla_imzalar()
+        {
+            // İki çiftli kart: ikinci sertifika ve anahtarı sertifika2.der, anahtar2.pem; kısa CKA_ID'ler 01 ve 02.
+            string kart = Path.Combine(Path.GetTempPath(), "kart-" + Guid.NewGuid().ToString("N")), ikinci = kart + "-2";
+            string kok = Path.GetDirectoryName(typeof(KartTestleri).Assembly.Location);
+            while (!Directory.Exists(Path.Combine(kok, "stubs", "akisp11"))) kok = Path.GetDirectoryName(kok);
+            foreach (string k in new[] { kart, ikinci })
+                System.Diagnostics.Process.Start(Path.Combine(kok, "stubs", "akisp11", "kart-yap.sh"), k + " " + Uygulama.Pin).WaitForExit();
+            File.Copy(Path.Combine(ikinci, "sertifika.der"), Path.Combine(kart, "sertifika2.der"));
+            File.Copy(Path.Combine(ikinci, "anahtar.pem"), Path.Combine(kart, "anahtar2.pem"));
+            File.WriteAllText(Path.Combine(kart, "id"), "01");
+            File.WriteAllText(Path.Combine(kart, "id2"), "02");
+            string seri = new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(ikinci, "sertifika.der")).SerialNumber;
+            byte[] belge = Encoding.UTF8.GetBytes("İkinci anahtar " + Guid.NewGuid());
+            Environment.SetEnvironmentVariable("AKISP11_KART", kart);
+            try
+            {
+                var sonuc = Imza.ImzalaBellekte(Uygulama.Pin, seri, belge);
+                Assert.Equal(seri, sonuc.SeriNo);
+                Assert.True(Uygulama.ImzaDogru(sonuc.Imza, belge));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("AKISP11_KART", Uygulama.Kart);
+                Directory.Delete(kart, true);
+                Directory.Delete(ikinci, true);
+            }
+        }
+
+        [Fact]
         public void Yanlis_pin_ve_kartsizlik_iletisiyle_durur()
         {
             var e = Assert.Throws<InvalidOperationException>(() => Imza.ImzalaBellekte("000000", "", new byte[] { 1 }));

@@ -264,10 +264,10 @@ namespace Quadanor.P11
                 byte[] id = SifirKirp(Oku(o, 258 /*CKA_ID*/));
                 if (id == null || sertifikaId == null) continue;
                 // Matching counts how many leading bytes are shared. At least 16 bytes counts as a
-                // match, so IDs shorter than 16 bytes never match and the first key is used.
+                // match, and so do two equal IDs of any length.
                 int ortak = 0, n = Math.Min(id.Length, sertifikaId.Length);
                 while (ortak < n && id[ortak] == sertifikaId[ortak]) ortak++;
-                if (ortak >= 16) return o;
+                if (ortak >= 16 || (ortak == id.Length && ortak == sertifikaId.Length)) return o;
             }
             return bulunan[0];
         }
