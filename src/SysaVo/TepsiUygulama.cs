@@ -361,8 +361,9 @@ namespace SysaVo
                 {
                     Program.Iz("UIde: invoke");
                     // Invoke blocks the polling thread until the dialog closes, so cloud requests
-                    // are shown one at a time.
-                    _ui.Invoke(islem);
+                    // are shown one at a time. An exception from the action is swallowed here, so
+                    // only a failed Invoke reaches the fallback below.
+                    _ui.Invoke((Action)(() => { try { islem(); } catch { } }));
                     Program.Iz("UIde: invoke bitti");
                     return;
                 }
@@ -424,7 +425,8 @@ namespace SysaVo
                                     }
                                     try
                                     {
-                                        var imza = P11.Imza.ImzalaBellekte(onay.Pin ?? _oturumPin ?? "", Ayar.seriNo, veri);
+                                        P11.Imza.ImzaSonucu imza;
+                                        lock (_imzaKilit) imza = P11.Imza.ImzalaBellekte(onay.Pin ?? _oturumPin ?? "", Ayar.seriNo, veri);
                                         Bulut.Sonuc(Ayar, id, Convert.ToBase64String(imza.Imza), imza.Imzaci, imza.SeriNo, null);
                                         _tepsi.ShowBalloonTip(3000, "İmza gönderildi", ad, ToolTipIcon.Info);
                                         Kayit.Yaz(new Dictionary<string, object> { { "olay", "bulut-imza" }, { "id", id }, { "ad", ad }, { "imzaci", imza.Imzaci }, { "seriNo", imza.SeriNo } });
@@ -473,7 +475,8 @@ namespace SysaVo
                     var sifre = _oturumPin ?? Environment.GetEnvironmentVariable("QUADANOR_PIN") ?? "";
                     // The test signs a throwaway UTF-8 text stamped with the current UTC time. It
                     // runs on a pool thread, so the message boxes appear without an owner.
-                    var imza = P11.Imza.ImzalaBellekte(sifre, Ayar.seriNo, Encoding.UTF8.GetBytes("Quadanor kart testi " + DateTime.UtcNow.ToString("s")));
+                    P11.Imza.ImzaSonucu imza;
+                    lock (_imzaKilit) imza = P11.Imza.ImzalaBellekte(sifre, Ayar.seriNo, Encoding.UTF8.GetBytes("Quadanor kart testi " + DateTime.UtcNow.ToString("s")));
                     MessageBox.Show("Kart çalışıyor.\n\nİmzalayan: " + imza.Imzaci + "\nSeri no: " + imza.SeriNo + "\nİmza boyutu: " + imza.Boyut + " bayt",
                         "TalveDex Asistanı", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
