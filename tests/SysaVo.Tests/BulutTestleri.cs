@@ -23,9 +23,7 @@ namespace SysaVo.Tests
 
         public BulutSunucu()
         {
-            string kok = Path.GetDirectoryName(typeof(BulutSunucu).Assembly.Location);
-            while (!Directory.Exists(Path.Combine(kok, "stubs", "bulut"))) kok = Path.GetDirectoryName(kok);
-            _surec = Process.Start(new ProcessStartInfo("python3", Path.Combine(kok, "stubs", "bulut", "bulut.py") + " " + Port) { UseShellExecute = false, RedirectStandardError = true });
+            _surec = Process.Start(new ProcessStartInfo("python3", Uygulama.Stub("bulut", "bulut.py") + " " + Port) { UseShellExecute = false, RedirectStandardError = true });
             _surec.ErrorDataReceived += (s, e) => { };
             _surec.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)

@@ -43,10 +43,8 @@ namespace SysaVo.Tests
         {
             // İki çiftli kart: ikinci sertifika ve anahtarı sertifika2.der, anahtar2.pem; kısa CKA_ID'ler 01 ve 02.
             string kart = Path.Combine(Path.GetTempPath(), "kart-" + Guid.NewGuid().ToString("N")), ikinci = kart + "-2";
-            string kok = Path.GetDirectoryName(typeof(KartTestleri).Assembly.Location);
-            while (!Directory.Exists(Path.Combine(kok, "stubs", "akisp11"))) kok = Path.GetDirectoryName(kok);
             foreach (string k in new[] { kart, ikinci })
-                System.Diagnostics.Process.Start(Path.Combine(kok, "stubs", "akisp11", "kart-yap.sh"), k + " " + Uygulama.Pin).WaitForExit();
+                System.Diagnostics.Process.Start(Uygulama.Stub("akisp11", "kart-yap.sh"), k + " " + Uygulama.Pin).WaitForExit();
             File.Copy(Path.Combine(ikinci, "sertifika.der"), Path.Combine(kart, "sertifika2.der"));
             File.Copy(Path.Combine(ikinci, "anahtar.pem"), Path.Combine(kart, "anahtar2.pem"));
             File.WriteAllText(Path.Combine(kart, "id"), "01");

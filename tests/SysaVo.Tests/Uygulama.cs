@@ -66,7 +66,15 @@ namespace SysaVo.Tests
         public static string Metin(HttpResponseMessage y) => WebUtility.HtmlDecode(Ham(y));
 
         public static Dictionary<string, object> Json(HttpResponseMessage y) =>
-            new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(y.Content.ReadAsStringAsync().Result);
+            new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Ham(y));
+
+        // stubs/ içindeki bir dosya: test derlemesinin üst klasörlerinden stubs/ tutan ilkinde.
+        public static string Stub(params string[] yol)
+        {
+            string kok = Path.GetDirectoryName(typeof(Uygulama).Assembly.Location);
+            while (!Directory.Exists(Path.Combine(kok, "stubs"))) kok = Path.GetDirectoryName(kok);
+            return Path.Combine(kok, "stubs", Path.Combine(yol));
+        }
 
         // İstek onay ya da imza aşamasından çıkana dek /imza/{id} sorulur.
         public Dictionary<string, object> Bekle(string id)
