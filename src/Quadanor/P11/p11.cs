@@ -65,13 +65,13 @@ namespace Quadanor.P11
         }
 
         /// <summary>
-        /// A second login on an already open session does not raise an error, because 0x100 counts
-        /// as success.
+        /// A second login on an already open session does not raise an error, because
+        /// CKR_USER_ALREADY_LOGGED_IN counts as success.
         /// </summary>
         static void Kontrol(uint rv, string islem)
         {
             // 0 (OK) ve 0x100 (kullanıcı zaten giriş yapmış) başarı sayılır
-            if (rv != 0 && rv != 0x100)
+            if (rv != Ck.OK && rv != Ck.CKR_USER_ALREADY_LOGGED_IN)
                 throw new InvalidOperationException(islem + " başarısız: " + Kod(rv));
         }
 
@@ -104,9 +104,10 @@ namespace Quadanor.P11
         public void Baslat()
         {
             uint rv = C_Initialize(IntPtr.Zero);
-            // 0x191 means another caller has already initialized the library. basladi stays false,
-            // so Dispose does not call C_Finalize on that caller's instance.
-            if (rv == 0x191) { basladi = false; return; } // zaten başlatılmış — normal
+            // CKR_CRYPTOKI_ALREADY_INITIALIZED means another caller has already initialized the
+            // library. basladi stays false, so Dispose does not call C_Finalize on that caller's
+            // instance.
+            if (rv == Ck.CKR_CRYPTOKI_ALREADY_INITIALIZED) { basladi = false; return; } // zaten başlatılmış — normal
             Kontrol(rv, "C_Initialize");
             basladi = true;
         }
@@ -129,14 +130,14 @@ namespace Quadanor.P11
             uint ses;
             // Only the serial flag is set, so the session is read-only, which is enough for
             // logging in and signing.
-            Kontrol(C_OpenSession(slot, 0x4 /*SERIAL*/, IntPtr.Zero, IntPtr.Zero, out ses), "C_OpenSession");
+            Kontrol(C_OpenSession(slot, Ck.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, out ses), "C_OpenSession");
             oturum = ses;
             // With an empty PIN no login happens, so only public objects such as certificates are
             // visible.
             if (!string.IsNullOrEmpty(pin))
             {
                 byte[] b = Encoding.UTF8.GetBytes(pin);
-                uint rv = C_Login(oturum, 1 /*user*/, b, (uint)b.Length);
+                uint rv = C_Login(oturum, Ck.CKU_USER, b, (uint)b.Length);
                 Array.Clear(b, 0, b.Length); // PIN bellekte kalmasın
                 Kontrol(rv, "C_Login");
             }
@@ -174,7 +175,7 @@ namespace Quadanor.P11
                 sablon[0].value = p;
                 sablon[0].len = 16384;
                 uint rv = C_GetAttributeValue(oturum, nesne, sablon, 1);
-                if (rv != 0 || sablon[0].len == 0 || sablon[0].len > 16384) return null;
+                if (rv != Ck.OK || sablon[0].len == 0 || sablon[0].len > 16384) return null;
                 byte[] b = new byte[sablon[0].len];
                 Marshal.Copy(p, b, 0, b.Length);
                 return b;
@@ -223,15 +224,15 @@ namespace Quadanor.P11
         {
             var liste = new List<Aday>();
             uint[] bulunan = Bul(
-                new CK_ATTRIBUTE { type = 0 /*CKA_CLASS*/, value = AyirSayi(1 /*CKO_CERTIFICATE*/), len = 4 });
+                new CK_ATTRIBUTE { type = Ck.CKA_CLASS, value = AyirSayi(Ck.CKO_CERTIFICATE), len = 4 });
             foreach (uint o in bulunan)
             {
                 // Objects whose value cannot be read or cannot be parsed as a certificate are
                 // skipped without an error.
-                byte[] der = DerKirp(Oku(o, 17 /*CKA_VALUE*/));
+                byte[] der = DerKirp(Oku(o, Ck.CKA_VALUE));
                 if (der == null) continue;
-                byte[] id = SifirKirp(Oku(o, 258 /*CKA_ID*/));
-                byte[] lab = SifirKirp(Oku(o, 3 /*CKA_LABEL*/));
+                byte[] id = SifirKirp(Oku(o, Ck.CKA_ID));
+                byte[] lab = SifirKirp(Oku(o, Ck.CKA_LABEL));
                 string etiket = lab == null ? "" : Encoding.UTF8.GetString(lab).Trim();
                 X509Certificate2 s;
                 try { s = new X509Certificate2(der); } catch { continue; }
@@ -253,7 +254,7 @@ namespace Quadanor.P11
         public uint OzelAnahtar(byte[] sertifikaId)
         {
             uint[] bulunan = Bul(
-                new CK_ATTRIBUTE { type = 0 /*CKA_CLASS*/, value = AyirSayi(3 /*CKO_PRIVATE_KEY*/), len = 4 });
+                new CK_ATTRIBUTE { type = Ck.CKA_CLASS, value = AyirSayi(Ck.CKO_PRIVATE_KEY), len = 4 });
             // This error text points to the PIN because private keys are only visible after a
             // login.
             if (bulunan.Length == 0) throw new InvalidOperationException("Kartta özel anahtar bulunamadı (PIN doğru mu?).");
@@ -261,7 +262,7 @@ namespace Quadanor.P11
             // Birden fazla: ID'si sertifikanınkiyle aynı olanı seç.
             foreach (uint o in bulunan)
             {
-                byte[] id = SifirKirp(Oku(o, 258 /*CKA_ID*/));
+                byte[] id = SifirKirp(Oku(o, Ck.CKA_ID));
                 if (id == null || sertifikaId == null) continue;
                 // Matching counts how many leading bytes are shared. At least 16 bytes counts as a
                 // match, and so do two equal IDs of any length.
@@ -285,7 +286,7 @@ namespace Quadanor.P11
             Buffer.BlockCopy(onek, 0, digestInfo, 0, onek.Length);
             Buffer.BlockCopy(ozet, 0, digestInfo, onek.Length, ozet.Length);
 
-            CK_MECHANISM mech = new CK_MECHANISM { mechanism = 1 /*CKM_RSA_PKCS*/, parameter = IntPtr.Zero, parameterLen = 0 };
+            CK_MECHANISM mech = new CK_MECHANISM { mechanism = Ck.CKM_RSA_PKCS, parameter = IntPtr.Zero, parameterLen = 0 };
             Kontrol(C_SignInit(oturum, ref mech, anahtar), "C_SignInit");
             uint n = 0;
             // The first call returns only the signature length, which is usually the key modulus
