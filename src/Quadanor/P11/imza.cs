@@ -145,13 +145,13 @@ namespace Quadanor.P11
                     Der.Etiket(0xA0, hedef.Sertifika),                    // certificates [0] → eImza sertifikası
                     Der.Kume(signerInfo));
 
-                byte[] sarkac = Der.Dizi(               // ContentInfo
+                byte[] icerikBilgisi = Der.Dizi(         // ContentInfo
                     Der.NesneKimligi("1.2.840.113549.1.7.2"),
                     Der.Etiket(0xA0, signedData));
 
                 return new ImzaSonucu
                 {
-                    Imza = sarkac,
+                    Imza = icerikBilgisi,
                     Imzaci = cert.Subject,
                     SeriNo = cert.SerialNumber,
                     VeriOzeti = BitConverter.ToString(ozet).Replace("-", "").ToLowerInvariant()
