@@ -53,12 +53,12 @@ namespace SysaVo
                 // The calls block on the async API. When this runs on the UI thread, the window
                 // stays frozen until the reply arrives or the timeout ends.
                 HttpResponseMessage yanit = Istemci.SendAsync(mesaj).GetAwaiter().GetResult();
-                string dovus = yanit.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                string govde = yanit.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (!yanit.IsSuccessStatusCode)
-                    throw new InvalidOperationException(HataMetni(dovus, yanit.StatusCode));
+                    throw new InvalidOperationException(HataMetni(govde, yanit.StatusCode));
                 // Returns whatever object the server sent. The caller reads "cihazId" and
                 // "anahtar" from it and throws if either key is absent.
-                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(dovus);
+                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(govde);
             }
         }
 
@@ -67,11 +67,11 @@ namespace SysaVo
             using (var mesaj = Istek(HttpMethod.Get, a, "/api/imza/bekleyen"))
             {
                 var cevap = Istemci.SendAsync(mesaj).GetAwaiter().GetResult();
-                string dovus = cevap.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                string govde = cevap.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (!cevap.IsSuccessStatusCode)
-                    throw new InvalidOperationException(HataMetni(dovus, cevap.StatusCode));
+                    throw new InvalidOperationException(HataMetni(govde, cevap.StatusCode));
 
-                Dictionary<string, object> ust = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(dovus);
+                Dictionary<string, object> ust = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(govde);
                 var liste = new List<Dictionary<string, object>>();
                 object kayit;
                 // Anything other than a JSON array under "istekler" gives an empty list: a missing
@@ -98,11 +98,11 @@ namespace SysaVo
             var gov = new Dictionary<string, object> { { "id", id } };
             if (!string.IsNullOrEmpty(hata)) gov["hata"] = hata;
             else { gov["imza"] = imza; gov["imzaci"] = imzaci; gov["seriNo"] = seri; }
-            string dovus = new JavaScriptSerializer().Serialize(gov);
+            string json = new JavaScriptSerializer().Serialize(gov);
 
             using (var mesaj = Istek(HttpMethod.Post, a, "/api/imza/sonuc"))
             {
-                mesaj.Content = new StringContent(dovus, Encoding.UTF8, "application/json");
+                mesaj.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 var yanit = Istemci.SendAsync(mesaj).GetAwaiter().GetResult();
                 string govde = yanit.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (!yanit.IsSuccessStatusCode)
