@@ -26,12 +26,12 @@ internal sealed class OnayForm : Form
         Controls.Add(new Label { Text = istek.ad!, Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold), ForeColor = Color.FromArgb(7,18,51), Location = new Point(150,86), Size = new Size(340,34) });
         // The hash covers the whole content. Only the first 32 of its 64 hex characters are shown,
         // followed by an ellipsis.
-        string set = Yardim.Sha256Hex(istek.veri!);
+        string ozet = Yardim.Sha256Hex(istek.veri!);
         Controls.Add(new Label { Text = "Boyut", ForeColor = Color.FromArgb(91,104,132), Location = new Point(26,126), AutoSize = true });
         // tr-TR groups digits with dots, so 1234567 is shown as "1.234.567 bayt".
         Controls.Add(new Label { Text = istek.veri!.Length.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("tr-TR")) + " bayt", Location = new Point(150,124), AutoSize = true });
         Controls.Add(new Label { Text = "SHA-256", ForeColor = Color.FromArgb(91,104,132), Location = new Point(26,152), AutoSize = true });
-        Controls.Add(new Label { Text = set.Substring(0,32) + "…", Font = new Font("Consolas", 8.5f), Location = new Point(150,150), AutoSize = true });
+        Controls.Add(new Label { Text = ozet.Substring(0,32) + "…", Font = new Font("Consolas", 8.5f), Location = new Point(150,150), AutoSize = true });
         int y = 190;
         if (pinGerekli)
         {
