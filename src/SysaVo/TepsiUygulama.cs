@@ -154,7 +154,7 @@ namespace SysaVo
         public string SaglikJson()
         {
             string sert = SertifikaJson(false);
-            return "{\"durum\":\"calisiyor\",\"surum\":\"1.1.0\",\"mod\":\"pkcs11\"," +
+            return "{\"durum\":\"calisiyor\",\"surum\":\"" + Sabit.Surum + "\",\"mod\":\"pkcs11\"," +
                    "\"sertifika\":" + (sert ?? "null") + "," +
                    "\"bekleyen\":" + Depo.BekleyenSayisi() + "," +
                    "\"port\":" + Ayar.port + "}";
