@@ -453,7 +453,7 @@ namespace SysaVo
             string sert = SertifikaJson(false);
             string metin = sert == null
                 ? "Durum: token bulunamadı (kart takılı mı?)"
-                : "Durum: hazır · " + KisaAd(DateTime.Now.ToString("HH:mm"));
+                : "Durum: hazır · " + DateTime.Now.ToString("HH:mm");
             try
             {
                 // NotifyIcon.Text is limited to 63 characters on this platform, so both texts are
@@ -463,8 +463,6 @@ namespace SysaVo
             }
             catch { }
         }
-
-        private static string KisaAd(string s) { return s; }
 
         private void KartSina()
         {
