@@ -203,7 +203,7 @@ namespace SysaVo
                 Karar(istek, true, _oturumPin ?? Environment.GetEnvironmentVariable("QUADANOR_PIN"));
                 return;
             }
-            SekmeyeGonder(() =>
+            TepsiyeGonder(() =>
             {
                 _tepsi.ShowBalloonTip(5000, "İmza isteği geldi", istek.ad, ToolTipIcon.Warning);
                 var sifre = _oturumPin;
@@ -248,23 +248,23 @@ namespace SysaVo
                         istek.seriNo = sonuc.SeriNo;
                         istek.durum = "imzalandi";
                         Kayit.Yaz(new Dictionary<string, object> { { "olay", "imzalandi" }, { "id", istek.id }, { "ad", istek.ad }, { "boyut", istek.veri.Length }, { "imzaBoyut", sonuc.Boyut }, { "imzaci", sonuc.Imzaci }, { "seriNo", sonuc.SeriNo }, { "veriOzeti", sonuc.VeriOzeti } });
-                        SekmeyeGonder(() => _tepsi.ShowBalloonTip(4000, "İmza atıldı", istek.ad, ToolTipIcon.Info));
+                        TepsiyeGonder(() => _tepsi.ShowBalloonTip(4000, "İmza atıldı", istek.ad, ToolTipIcon.Info));
                     }
                     catch (Exception e)
                     {
                         istek.durum = "hata";
                         istek.hata = e.Message;
                         Kayit.Yaz(new Dictionary<string, object> { { "olay", "hata" }, { "id", istek.id }, { "ad", istek.ad }, { "hata", e.Message } });
-                        SekmeyeGonder(() => _tepsi.ShowBalloonTip(6000, "İmza atılamadı", e.Message, ToolTipIcon.Error));
+                        TepsiyeGonder(() => _tepsi.ShowBalloonTip(6000, "İmza atılamadı", e.Message, ToolTipIcon.Error));
                     }
                     // Runs after both success and failure, and is posted to the UI context.
-                    SekmeyeGonder(DurumGuncelle);
+                    TepsiyeGonder(DurumGuncelle);
                 }
             });
         }
 
-        /// <summary>Yerel istekler token sekmesinde doğar; bildirim/form işlemleri süreç içi tepsiye gönderilir.</summary>
-        private void SekmeyeGonder(Action islem)
+        /// <summary>Yerel istekler sunucunun iş parçacığında doğar; bildirim/form işlemleri süreç içi tepsiye gönderilir.</summary>
+        private void TepsiyeGonder(Action islem)
         {
             try
             {
