@@ -119,8 +119,8 @@ namespace SysaVo
             {
                 if (!string.IsNullOrEmpty(u.Ayar.panelSifreHash) && !yetkili) return Yonetim.GirisSayfasi(null);
                 gelen.TryGetValue("sifre", out string yeni); gelen.TryGetValue("sifre2", out string yeni2);
-                if ((yeni ?? "").Length < 6) return Yonetim.SifirBelirleSayfasi("Şifre en az 6 karakter olmalı.");
-                if (yeni != yeni2) return Yonetim.SifirBelirleSayfasi("İki şifre aynı değil.");
+                if ((yeni ?? "").Length < 6) return Yonetim.SifreBelirleSayfasi("Şifre en az 6 karakter olmalı.");
+                if (yeni != yeni2) return Yonetim.SifreBelirleSayfasi("İki şifre aynı değil.");
                 u.Ayar.panelSifreHash = Yonetim.Ozet(yeni);
                 u.Ayar.Kaydet();
                 string jeton = Yonetim.YeniOturum();
@@ -144,7 +144,7 @@ namespace SysaVo
                 ek["Set-Cookie"] = "quadanor_yonetim=; Path=/; Max-Age=0";
                 return Yonlendir("/admin");
             }
-            if (!yetkili) return string.IsNullOrEmpty(u.Ayar.panelSifreHash) ? Yonetim.SifirBelirleSayfasi(null) : Yonetim.GirisSayfasi(null);
+            if (!yetkili) return string.IsNullOrEmpty(u.Ayar.panelSifreHash) ? Yonetim.SifreBelirleSayfasi(null) : Yonetim.GirisSayfasi(null);
             if (yontem == "POST" && parca.Length >= 2 && parca[1] == "ayar")
             {
                 if (gelen.TryGetValue("port", out string portMetni) && int.TryParse(portMetni, out int yeniPort) && yeniPort >= 1024 && yeniPort <= 65535) u.Ayar.port = yeniPort;

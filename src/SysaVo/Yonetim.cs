@@ -48,7 +48,7 @@ namespace SysaVo
             return Yardim.Sha256Hex(Encoding.UTF8.GetBytes(sifre ?? ""));
         }
 
-        public static string SifirBelirleSayfasi(string hata)
+        public static string SifreBelirleSayfasi(string hata)
         {
             return Sayfa("Panel şifresini belirle",
                 "<p>Yönetim paneli için ilk kez bir şifre belirle (en az 6 karakter).</p>" + HataKutusu(hata)
